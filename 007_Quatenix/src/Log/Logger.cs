@@ -1,7 +1,6 @@
-using Quatenix.Log;
 using log4net;
 
-namespace Log
+namespace Quatenix.Log
 {
     /// <summary>
     /// Classe statica che configura il logging dell'applicazione tramite log4net.
@@ -16,6 +15,11 @@ namespace Log
         /// Configurazione log4net scritta in xml.
         /// </summary>
         static string log4netConfig;
+
+        /// <summary>
+        /// The one logger that every part writes through.
+        /// </summary>
+        public static readonly ILog Instance;
 
         /// <summary>
         /// The static constructor runs once, before any member is first used, so the path and the
@@ -56,6 +60,7 @@ type='log4net.Appender.FileAppender' >
 </configuration>
 ";
             Configure();
+            Instance = LogManager.GetLogger("ElneRia");
         }
 
         /// <summary>

@@ -16,8 +16,8 @@ namespace Configuration
         /// decrypted. Both directions must use the same pair, or stored passwords can no longer be
         /// read back.
         /// </summary>
-        private const string passwordKey = "<BASE64_AES_KEY_PLACEHOLDER>";
-        private const string passwordIV = "<BASE64_AES_IV_PLACEHOLDER>";
+        private const string passwordKey = "nuP8rRKQ7g7q/MNPOt7wcGbTAf/OnAVOeYVWnbgMDWc=";
+        private const string passwordIV = "tGHUOvDjYvG5xtqFfnnLdA==";
 
         /// <summary>
         /// Help message

@@ -1,5 +1,4 @@
 using Quatenix;
-using Quatenix.SmartCard.ApduTransmitter;
 using ElneRia.Common;
 using Model.SignatureUnit;
 using System;

@@ -1,6 +1,5 @@
 using Quatenix;
 using Quatenix.Log;
-using Quatenix.SmartCard.ApduTransmitter;
 using ElneRia.Common;
 using Model.SignatureDescription;
 using Model.SignatureFormatter;

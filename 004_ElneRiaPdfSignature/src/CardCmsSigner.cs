@@ -23,7 +23,6 @@ using Quatenix.Certificate.Store;
 using Quatenix.Net;
 
 using org.apache.pdfbox.pdmodel.interactive.digitalsignature;
-using org.apache.pdfbox.io;
 
 namespace ElneRia.PdfSignature
 {

@@ -6,8 +6,6 @@ using Quatenix.Net;
 
 using org.apache.pdfbox.pdmodel;
 using org.apache.pdfbox.pdmodel.interactive.digitalsignature;
-using org.apache.pdfbox.pdfwriter;
-using org.apache.pdfbox.io;
 
 namespace ElneRia.PdfSignature
 {

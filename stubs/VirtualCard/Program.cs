@@ -35,6 +35,8 @@ namespace VirtualCard
 
             int servicePort = int.Parse(options["--service-port"]);
             var pki = new TestPki(options["--type"] == "5.3" ? "Max Mustermann" : "Erika Mustermann", servicePort);
+            if (servicePort != 0)
+                new PkiServices(pki, servicePort, options["--tsa-user"], options["--tsa-password"]).Start();
             var card = new Card(options["--type"] == "5.3", pki, options["--state"] == "transport",
                 options["--pin"], options["--puk"], options["--transport-pin"]);
             Run(card, int.Parse(options["--port"]));

@@ -11,7 +11,8 @@ using Org.BouncyCastle.X509;
 namespace VirtualCard
 {
     /// <summary>
-    /// A CA and a user certificate (sha256WithRSAEncryption, RSA 2048), made anew at each start.
+    /// A CA, a user certificate (sha256WithRSAEncryption, RSA 2048) and a time-stamping
+    /// certificate, made anew at each start.
     /// With a service port the user certificate names the CRL and OCSP addresses on 127.0.0.1.
     /// </summary>
     public class TestPki
@@ -20,6 +21,8 @@ namespace VirtualCard
         public X509Certificate CaCertificate { get; private set; }
         public AsymmetricCipherKeyPair UserKey { get; private set; }
         public X509Certificate UserCertificate { get; private set; }
+        public AsymmetricCipherKeyPair TsaKey { get; private set; }
+        public X509Certificate TsaCertificate { get; private set; }
 
         private static readonly SecureRandom Random = new SecureRandom();
 
@@ -46,6 +49,11 @@ namespace VirtualCard
                     new AccessDescription(AccessDescription.IdADOcsp, new GeneralName(GeneralName.UniformResourceIdentifier, baseUrl + "/ocsp"))));
             }
             UserCertificate = generator.Generate(new Asn1SignatureFactory("SHA256WITHRSA", CaKey.Private));
+
+            TsaKey = NewKey();
+            generator = NewGenerator(caName, new X509Name("CN=ElneRia Test TSA, O=Sample Vendor Ltd, C=AT"), TsaKey.Public);
+            generator.AddExtension(X509Extensions.ExtendedKeyUsage, true, new ExtendedKeyUsage(KeyPurposeID.IdKPTimeStamping));
+            TsaCertificate = generator.Generate(new Asn1SignatureFactory("SHA256WITHRSA", CaKey.Private));
         }
 
         private static AsymmetricCipherKeyPair NewKey()

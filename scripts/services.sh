@@ -13,12 +13,23 @@ start_pcscd() {
   fi
 }
 
+# A virtual display where there is none.
+start_display() {
+  if [ -z "${DISPLAY:-}" ]; then
+    Xvfb :99 -screen 0 1280x800x24 >"$RUN/xvfb.log" 2>&1 &
+    echo $! >"$RUN/xvfb.pid"
+    export DISPLAY=:99
+    sleep 1
+  fi
+}
+
 # start_card SLOT TYPE [options]: a virtual card in vpcd reader SLOT (0 or 1).
 start_card() {
   local slot=$1 type=$2
   shift 2
   mono "$CARD_EXE" --type "$type" --port $((35963 + slot)) "$@" >"$RUN/card$slot.log" 2>&1 &
   echo $! >"$RUN/card$slot.pid"
+  disown
 }
 
 wait_for_cards() {
@@ -35,4 +46,14 @@ stop_services() {
     [ -e "$pidfile" ] && kill "$(cat "$pidfile")" 2>/dev/null || true
     rm -f "$pidfile"
   done
+}
+
+# Installs what is missing, builds, starts pcscd and a display; all that is started here stops
+# when the calling script ends.
+prepare() {
+  scripts/setup.sh
+  dotnet build ElneRia.slnx
+  trap stop_services EXIT
+  start_pcscd
+  start_display
 }

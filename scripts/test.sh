@@ -1,13 +1,11 @@
 #!/usr/bin/env bash
 # The one test command: installs what is missing, builds, starts pcscd with a CardOS 5.0 virtual
-# card in the first vpcd reader and a 5.3 card in the second, runs all tests, stops what it started.
+# card in the first vpcd reader and a 5.3 card in the second (and Xvfb where there is no
+# display), runs all tests, stops what it started.
 set -euo pipefail
 cd "$(dirname "$0")/.."
-scripts/setup.sh
-dotnet build ElneRia.slnx
 source scripts/services.sh
-trap stop_services EXIT
-start_pcscd
+prepare
 start_card 0 5.0
 start_card 1 5.3
 wait_for_cards

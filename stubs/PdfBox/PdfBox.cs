@@ -73,6 +73,8 @@ namespace org.apache.pdfbox.pdmodel
 
             public Task<byte[]> GetSignatureAsync(Stream stream)
             {
+                // PDFsharp hands on the byte range where it ended writing it.
+                stream.Position = 0;
                 return Task.FromResult(signer.sign(new java.io.InputStream(stream)));
             }
 
@@ -104,7 +106,8 @@ namespace org.apache.pdfbox.pdmodel.interactive.digitalsignature
     /// <summary>
     /// The signature dictionary's values. PDFsharp writes /Filter /Adobe.PPKLite, /SubFilter
     /// /adbe.pkcs7.detached (the only pair it signs with) and the time of signing itself, so
-    /// only name and location are handed on.
+    /// only name (as the signer's name, which PDFsharp keeps out of the dictionary) and
+    /// location are handed on.
     /// </summary>
     public class PDSignature
     {

@@ -7,7 +7,6 @@ using System.Security.Cryptography.Xml;
 using System.Xml;
 using Quatenix.Log;
 using Controller;
-using Model.Encoding;
 using Model.SignatureFormatter;
 using SmartCard.UserInterface.PinPad;
 

@@ -13,6 +13,7 @@ set +e
 dotnet test ElneRia.slnx --no-build 2>&1 | tee "$RUN/test.log"
 status=${PIPESTATUS[0]}
 set -e
+if grep -q "Test Run Aborted" "$RUN/test.log"; then status=1; fi
 # The runner's summary as a plain closing line.
 grep -E "^(Passed|Failed)!" "$RUN/test.log" | sed -E 's/.*Failed: *([0-9]+), Passed: *([0-9]+).*/\2 passed, \1 failed/' | awk '{p+=$1; f+=$3} END {print p " passed, " f " failed"}'
 exit $status

@@ -245,25 +245,24 @@ namespace ElneRia.Tests
         [Fact]
         public void ExitEndsTheProgramWithCodeZero()
         {
-            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ElneRia.exe") + "\"") { UseShellExecute = false };
-            start.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(folder, "home");
-            var windows = Xdotool("search --name ^ElneRia$").Split('\n');
-            using (var process = Process.Start(start))
+            // A display of its own, so that no click can reach the other tests' window.
+            using (var display = Process.Start("Xvfb", ":98 -screen 0 1280x800x24"))
             {
+                var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ElneRia.exe") + "\"") { UseShellExecute = false };
+                start.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(folder, "home");
+                start.EnvironmentVariables["DISPLAY"] = ":98";
+                var process = Process.Start(start);
                 try
                 {
-                    string window = null;
-                    for (int i = 0; i < 600 && window == null; i++)
+                    string window = "";
+                    for (int i = 0; i < 600 && window == ""; i++)
                     {
                         Thread.Sleep(100);
-                        window = Xdotool("search --name ^ElneRia$").Split('\n').FirstOrDefault(w => w != "" && !windows.Contains(w));
+                        window = Xdotool("search --name ^ElneRia$");
                     }
                     Thread.Sleep(2000);
-                    // Away from the window of the other tests; the Exit button comes first in the
-                    // bar at the top left.
-                    Xdotool("windowmove --sync " + window + " 0 0");
-                    Thread.Sleep(500);
-                    Xdotool("mousemove 40 17 click 1");
+                    // The Exit button comes first in the bar at the top left.
+                    Xdotool("mousemove --window " + window.Split('\n')[0] + " 40 17 click 1");
                     Assert.True(process.WaitForExit(30000));
                     Assert.Equal(0, process.ExitCode);
                 }
@@ -271,13 +270,16 @@ namespace ElneRia.Tests
                 {
                     if (!process.HasExited)
                         process.Kill();
+                    display.Kill();
                 }
             }
         }
 
         private static string Xdotool(string arguments)
         {
-            using (var process = Process.Start(new ProcessStartInfo("xdotool", arguments) { UseShellExecute = false, RedirectStandardOutput = true }))
+            var start = new ProcessStartInfo("xdotool", arguments) { UseShellExecute = false, RedirectStandardOutput = true };
+            start.EnvironmentVariables["DISPLAY"] = ":98";
+            using (var process = Process.Start(start))
             {
                 var output = process.StandardOutput.ReadToEnd().Trim();
                 process.WaitForExit();

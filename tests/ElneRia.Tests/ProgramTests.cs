@@ -251,6 +251,8 @@ namespace ElneRia.Tests
                 var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ElneRia.exe") + "\"") { UseShellExecute = false };
                 start.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(folder, "home");
                 start.EnvironmentVariables["DISPLAY"] = ":98";
+                // Its log goes elsewhere, so that the log test sees only the window's program.
+                start.EnvironmentVariables["TMPDIR"] = folder;
                 var process = Process.Start(start);
                 try
                 {

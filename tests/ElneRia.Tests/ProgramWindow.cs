@@ -30,6 +30,8 @@ namespace ElneRia.Tests
         {
             // Mono keeps ApplicationData (ElneRia.config) below XDG_CONFIG_HOME.
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ConfigFolder);
+            // The program appends to its log: what an earlier run wrote goes first.
+            File.Delete(Path.Combine(Path.GetTempPath(), "ElneRia.log"));
             VirtualCards.Insert(0, "5.0", "activated", "--service-port 35970");
             VirtualCards.Insert(1, "5.3", "activated", "--service-port 35971");
             var domain = AppDomain.CreateDomain("ElneRia", null, AppDomain.CurrentDomain.SetupInformation);

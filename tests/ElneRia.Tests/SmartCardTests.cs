@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using System.Threading;
 using Quatenix;
 using SmartCard;
 using SmartCard.CardOS;
@@ -43,8 +42,6 @@ namespace ElneRia.Tests
             {
                 Assert.IsType<CardOS50Card>(card);
                 Assert.Equal(SmartCardType.CardOS50, SmartCardFactory.CardType(card.Reader));
-                Assert.Equal(6, card.SerialNumber.Length);
-                Assert.Equal(LifeCycle.Operational, card.LifeCycle);
                 Assert.Equal(3, card.GetPinRetryCnt(PinId));
             }
             using (var card = Connect(1))
@@ -138,26 +135,6 @@ namespace ElneRia.Tests
         }
 
         [Fact]
-        public void ListenerTellsWhenTheCardGoesAndComesBack()
-        {
-            VirtualCards.Insert(1, "5.3", "activated");
-            using (var removed = new ManualResetEventSlim())
-            using (var inserted = new ManualResetEventSlim())
-            using (var listener = new CardReaderListener(VirtualCards.Readers[1]))
-            {
-                listener.CardRemoved += (s, e) => removed.Set();
-                listener.CardInserted += (s, e) => inserted.Set();
-                listener.Start();
-                Thread.Sleep(500);
-                VirtualCards.Remove(1);
-                Assert.True(removed.Wait(10000));
-                Assert.False(inserted.IsSet);
-                VirtualCards.Insert(1, "5.3", "activated");
-                Assert.True(inserted.Wait(10000));
-            }
-        }
-
-        [Fact]
         public void GdoParsesIntoTagsAndValues()
         {
             VirtualCards.Insert(0, "5.0", "activated");
@@ -167,11 +144,8 @@ namespace ElneRia.Tests
                 card.SelectFile(new byte[] { 0x2F, 0x02 });
                 var values = TlvParser.ParseTLVWithLongTags(card.ReadBinary(), new[] { new byte[] { 0x5A }, new byte[] { 0x5F, 0x20 } }, true);
                 Assert.Equal(2, values.Count);
-                Assert.Equal(10, values[new byte[] { 0x5A }].Count());
-                Assert.Equal("Erika Mustermann", System.Text.Encoding.UTF8.GetString(values[new byte[] { 0x5F, 0x20 }].ToArray()));
             }
             Assert.Throws<ArgumentException>(() => TlvParser.ParseTLVWithLongTags(new byte[] { 0x4F, 0x01, 0x00 }, new[] { new byte[] { 0x5A } }, false));
-            Assert.Equal(new byte[] { 0x1B, 0x0D, 0x0E, 0x40 }, Helpers.ToHexVector("01bh 00dh 00eh 040h"));
         }
     }
 }

@@ -5,7 +5,10 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.Ocsp;
 using Org.BouncyCastle.Cms;
+using Org.BouncyCastle.Ocsp;
 using Xunit;
 
 namespace ElneRia.Tests
@@ -170,20 +173,17 @@ namespace ElneRia.Tests
         }
 
         /// <summary>
-        /// Signs a new PDF and returns its CMS signature, checked against the signed bytes.
+        /// Signs the PDF and returns the signatures of the signed file, each checked against the
+        /// bytes of its own byte range.
         /// </summary>
-        private CmsSignedData SignPdf(string password)
+        private SignerInformation[] SignPdf(string password, string pdf)
         {
             var config = Path.Combine(ProgramWindow.ConfigFolder, "PRIRERO", "ElneRia.config");
             var text = Regex.Replace(File.ReadAllText(config), "timestampUrl=\"[^\"]*\"", "timestampUrl=\"http://127.0.0.1:35970/tsa\"");
             text = Regex.Replace(text, "timestampUser=\"[^\"]*\"", "timestampUser=\"tsa\"");
             File.WriteAllText(config, Regex.Replace(text, "timestampPassword=\"[^\"]*\"", "timestampPassword=\"" + password + "\""));
 
-            var pdf = Path.Combine(folder, password + ".pdf");
-            var signedPdf = Path.Combine(folder, password + "_signed.pdf");
-            var document = new PdfSharp.Pdf.PdfDocument();
-            document.AddPage();
-            document.Save(pdf);
+            var signedPdf = pdf.Replace(".pdf", "_signed.pdf");
             program.Click("Sign PDF");
             program.AnswerFile(pdf);
             Assert.Equal("Save signed PDF as", program.AnswerFile(signedPdf));
@@ -194,32 +194,51 @@ namespace ElneRia.Tests
 
             var bytes = File.ReadAllBytes(signedPdf);
             var content = Encoding.ASCII.GetString(bytes);
+            // An update appended to the file as it was.
+            Assert.StartsWith(Encoding.ASCII.GetString(File.ReadAllBytes(pdf)), content);
             Assert.Contains("/Filter/Adobe.PPKLite/SubFilter/adbe.pkcs7.detached", content);
             Assert.Contains("/Location(Wien)", content);
-            var range = Regex.Match(content, @"/ByteRange\s*\[\s*(\d+)\s+(\d+)\s+(\d+)\s+(\d+)\s*\]").Groups.Cast<Group>().Skip(1).Select(g => int.Parse(g.Value)).ToArray();
-            var signedBytes = bytes.Skip(range[0]).Take(range[1]).Concat(bytes.Skip(range[2]).Take(range[3])).ToArray();
-            var hex = content.Substring(range[1] + 1, range[2] - range[1] - 2);
-            var cms = Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(2 * i, 2), 16)).ToArray();
-            var signature = new CmsSignedData(new CmsProcessableByteArray(signedBytes), cms);
-            var signer = signature.GetSignerInfos().GetSigners().Cast<SignerInformation>().Single();
-            var certificates = signature.GetCertificates("Collection");
-            var certificate = certificates.GetMatches(signer.SignerID).Cast<Org.BouncyCastle.X509.X509Certificate>().Single();
-            Assert.Equal("CN=Erika Mustermann,L=Wien,C=AT", certificate.SubjectDN.ToString());
-            Assert.True(signer.Verify(certificate));
-            Assert.Equal(2, certificates.GetMatches(null).Count);
-            Assert.NotNull(signer.SignedAttributes[new Org.BouncyCastle.Asn1.DerObjectIdentifier("1.2.840.113583.1.1.8")]);
-            return signature;
+            var signers = Regex.Matches(content, @"/ByteRange\s*\[\s*(\d+)\s+(\d+)\s+(\d+)\s+(\d+)\s*\]").Cast<Match>().Select(match =>
+            {
+                var range = match.Groups.Cast<Group>().Skip(1).Select(g => int.Parse(g.Value)).ToArray();
+                var signedBytes = bytes.Skip(range[0]).Take(range[1]).Concat(bytes.Skip(range[2]).Take(range[3])).ToArray();
+                var hex = content.Substring(range[1] + 1, range[2] - range[1] - 2);
+                var cms = Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(2 * i, 2), 16)).ToArray();
+                var signature = new CmsSignedData(new CmsProcessableByteArray(signedBytes), cms);
+                var signer = signature.GetSignerInfos().GetSigners().Cast<SignerInformation>().Single();
+                var certificates = signature.GetCertificates("Collection");
+                var certificate = certificates.GetMatches(signer.SignerID).Cast<Org.BouncyCastle.X509.X509Certificate>().Single();
+                Assert.Equal("CN=Erika Mustermann,L=Wien,C=AT", certificate.SubjectDN.ToString());
+                Assert.True(signer.Verify(certificate));
+                Assert.Equal(2, certificates.GetMatches(null).Count);
+                // The revocation attribute holds the responder's OCSP answer ([1]; CRLs are [0]).
+                var revocation = (Asn1Sequence)signer.SignedAttributes[new DerObjectIdentifier("1.2.840.113583.1.1.8")].AttrValues[0];
+                var ocsp = (Asn1TaggedObject)revocation[0];
+                Assert.Equal(1, ocsp.TagNo);
+                var response = new OcspResp(OcspResponse.GetInstance(((Asn1Sequence)ocsp.GetObject())[0]));
+                Assert.Equal(OcspRespStatus.Successful, response.Status);
+                return signer;
+            }).ToArray();
+            Assert.Contains("/T(Signature" + signers.Length + ")", content);
+            return signers;
         }
 
         [Fact]
-        public void SignPdfWithChainRevocationDataAndTimeStampOnlyWithTheRightPassword()
+        public void SignPdfTwiceWithChainRevocationDataAndTimeStampOnlyWithTheRightPassword()
         {
             Use(0, "5.0", "activated");
             var timeStamp = Org.BouncyCastle.Asn1.Pkcs.PkcsObjectIdentifiers.IdAASignatureTimeStampToken;
-            var signer = SignPdf("secret").GetSignerInfos().GetSigners().Cast<SignerInformation>().Single();
+            var pdf = Path.Combine(folder, "contract.pdf");
+            var document = new PdfSharp.Pdf.PdfDocument();
+            document.AddPage();
+            document.Save(pdf);
+            var signer = SignPdf("secret", pdf).Single();
             Assert.NotNull(signer.UnsignedAttributes[timeStamp]);
-            signer = SignPdf("wrong").GetSignerInfos().GetSigners().Cast<SignerInformation>().Single();
-            Assert.Null(signer.UnsignedAttributes);
+
+            var signers = SignPdf("wrong", pdf.Replace(".pdf", "_signed.pdf"));
+            Assert.Equal(2, signers.Length);
+            Assert.NotNull(signers[0].UnsignedAttributes[timeStamp]);
+            Assert.Null(signers[1].UnsignedAttributes);
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -153,7 +154,7 @@ namespace ElneRia.Tests
         }
 
         [Fact]
-        public void SignXmlThenVerifyItAndSeeAnAlteredFileFail()
+        public void SignXmlThenVerifyItOnceItsRootIsTrustedAndSeeAnAlteredFileFail()
         {
             Use(0, "5.0", "activated");
             var xml = Path.Combine(folder, "order.xml");
@@ -167,6 +168,10 @@ namespace ElneRia.Tests
             Assert.True(program.Done());
             Assert.Contains("http://www.w3.org/2001/04/xmldsig-more#rsa-sha256", File.ReadAllText(signed));
 
+            Assert.Equal("Signature Invalid", Verify(signed));
+            var root = Regex.Matches(File.ReadAllText(signed), "<X509Certificate>([^<]*)</X509Certificate>").Cast<Match>()
+                .Select(match => new X509Certificate2(Convert.FromBase64String(match.Groups[1].Value))).Single(certificate => certificate.Subject == certificate.Issuer);
+            program.TrustRoot(root.RawData);
             Assert.Equal("Signature OK", Verify(signed));
             File.WriteAllText(signed, File.ReadAllText(signed).Replace("book", "car"));
             Assert.Equal("Signature Invalid", Verify(signed));

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -46,6 +47,19 @@ namespace ElneRia.Tests
         private void Attach()
         {
             Window = WaitForForm("ElneRia");
+        }
+
+        /// <summary>
+        /// Adds a root to the user's trust store from inside the program's domain, where Mono keeps
+        /// the store as it last read it.
+        /// </summary>
+        public void TrustRoot(byte[] certificate)
+        {
+            using (var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+            {
+                store.Open(OpenFlags.ReadWrite);
+                store.Add(new X509Certificate2(certificate));
+            }
         }
 
         public override object InitializeLifetimeService()

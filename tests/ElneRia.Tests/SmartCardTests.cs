@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using Model.SignatureUnit;
 using Quatenix;
 using SmartCard;
 using SmartCard.CardOS;
@@ -104,6 +105,23 @@ namespace ElneRia.Tests
                 Assert.Equal(2, card.GetPinRetryCnt(PinId));
                 Assert.True(ModifyPin.ChangePin(card, PinId, 6, 12, 0xFF, true, new ScriptedUI("111111", "333333", "333333"), new ModifyMessages()));
                 Assert.True(Verify(card, PinId, "333333"));
+            }
+        }
+
+        [Fact]
+        public void AUnitUnblocksWithThePukOfItsOwnCardTypeAfterAUnitOfTheOtherTypeIsMade()
+        {
+            VirtualCards.Insert(0, "5.0", "activated");
+            VirtualCards.Insert(1, "5.3", "activated");
+            using (var card50 = Connect(0))
+            using (var card53 = Connect(1))
+            {
+                var unit = new CardOs50QualifiedSignatureUnit((CardOS50Card)card50);
+                new CardOs53QualifiedSignatureUnit((CardOS53Card)card53);
+                var ui = new ScriptedUI(VirtualCards.Puk);
+                unit.UI = ui;
+                unit.UnblockPassword();
+                Assert.Equal("PIN unblocked.", ui.Messages.Last());
             }
         }
 

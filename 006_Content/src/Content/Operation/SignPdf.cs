@@ -39,7 +39,7 @@ namespace Content.Operation
 
 			string signedPdfFilename = arg.UI.SelectFile("Save signed PDF as",
 				"PDF Document (*.pdf)",
-				pdfFilename.Insert(pdfFilename.LastIndexOf("."), "_signed"),
+				pdfFilename.Insert(pdfFilename.Length - Path.GetExtension(pdfFilename).Length, "_signed"),
 				true);
 			if (string.IsNullOrEmpty(signedPdfFilename)) {
 				arg.UI.ShowMessage("Signing cancelled.");

@@ -56,7 +56,7 @@ namespace Content.Operation
 				return;
 			}
 
-			xmlFilename = arg.UI.SelectFile("Save as", "Xml Document (*.xml)", xmlFilename.Insert(xmlFilename.LastIndexOf("."), "_signed"), true);
+			xmlFilename = arg.UI.SelectFile("Save as", "Xml Document (*.xml)", xmlFilename.Insert(xmlFilename.Length - Path.GetExtension(xmlFilename).Length, "_signed"), true);
 			if (string.IsNullOrEmpty(xmlFilename)) {
 				arg.UI.ShowMessage("Signing cancelled.");
 				return;

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Security;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
 using System.Xml;
 using Quatenix.Log;
@@ -74,7 +75,13 @@ namespace Content.Operation
 			ValleVik.Security.Cryptography.Xml.CardSignedXml signedXml = new ValleVik.Security.Cryptography.Xml.CardSignedXml(document, CardSignatureFormatter.Create(null));
 			signedXml.LoadXml((XmlElement) nodeList[0]);
 
-			return signedXml.CheckSignature();
+			// The signature counts only with the key of a certificate in KeyInfo that chains to a
+			// trusted root. Revocation is not checked: Mono's chain cannot fetch revocation data.
+			X509Certificate2[] certificates = signedXml.KeyInfo.OfType<KeyInfoX509Data>().SelectMany(data => data.Certificates.Cast<X509Certificate2>()).ToArray();
+			X509Chain chain = new X509Chain();
+			chain.ChainPolicy.ExtraStore.AddRange(certificates);
+			chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+			return certificates.Any(certificate => signedXml.CheckSignature(certificate, true) && chain.Build(certificate));
 		}
 
 		public bool IsCompatibleWith(object arg) {

@@ -179,7 +179,7 @@ namespace Model.SignatureUnit
                 savedPath = card.SendAPDU(new SmartCard.Apdu(0x00, 0xCA, 0x01, 0x87, 2, null), "Get path of CDF", false, false);
                 card.SelectFile(defaultSiggDfId);
                 isUnprotected = !card.VerifyTransportProtection(defaultPinIdBacktracking, reset: true);
-                isUnprotected |= !card.VerifyTransportProtection(defaultPukIdBacktracking, reset: true);
+                isUnprotected |= !card.VerifyTransportProtection(default50PukIdBacktracking, reset: true);
             }
             catch (System.Exception e)
             {
@@ -216,7 +216,10 @@ namespace Model.SignatureUnit
         /// </summary>
         public new bool IsTransportProtected()
         {
-            return IsTransportProtected((CardOS50Card)Card);
+            using (CardOS50Card card = (CardOS50Card)Card)
+            {
+                return IsTransportProtected(card);
+            }
         }
 
         /// <summary>

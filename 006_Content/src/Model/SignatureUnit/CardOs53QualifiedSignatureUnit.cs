@@ -17,7 +17,7 @@ namespace Model.SignatureUnit
     {
         /// <summary>
         /// These 5.3-specific references are passed to the base constructor, which stores them in
-        /// the shared statics.
+        /// the unit's own fields.
         /// </summary>
         private static byte default53PukIdBacktracking = 0x82;
 
@@ -70,7 +70,7 @@ namespace Model.SignatureUnit
 
                 // The PUK is verified on this connection with its own key reference and an 8 to 12
                 // length range.
-                PinVerificationResult pukVerification = SmartCard.UserInterface.PinPad.VerifyPin.PinVerification(card, CardOs53QualifiedSignatureUnit.defaultPukIdBacktracking, CardOs53QualifiedSignatureUnit.defaultPukMinLength, CardOs53QualifiedSignatureUnit.defaultPukMaxLength, this.pinPaddingCharacter, UI, verifyMsg);
+                PinVerificationResult pukVerification = SmartCard.UserInterface.PinPad.VerifyPin.PinVerification(card, this.defaultPukIdBacktracking, CardOs53QualifiedSignatureUnit.defaultPukMinLength, CardOs53QualifiedSignatureUnit.defaultPukMaxLength, this.pinPaddingCharacter, UI, verifyMsg);
 
                 if (!pukVerification) {
                     string msg = "The PUK you entered was not valid";
@@ -129,7 +129,7 @@ namespace Model.SignatureUnit
                 };
 
                 // The transport PIN length is fixed at 5 (minimum and maximum are equal).
-                PinVerificationResult tpinVerification = SmartCard.UserInterface.PinPad.VerifyPin.PinVerification(card, CardOs53QualifiedSignatureUnit.defaultTransportPinIdBacktracking, CardOs53QualifiedSignatureUnit.defaultTransportPinMinLength, CardOs53QualifiedSignatureUnit.defaultTransportPinMaxLength, this.pinPaddingCharacter, UI, verifyMsg);
+                PinVerificationResult tpinVerification = SmartCard.UserInterface.PinPad.VerifyPin.PinVerification(card, this.defaultTransportPinIdBacktracking, CardOs53QualifiedSignatureUnit.defaultTransportPinMinLength, CardOs53QualifiedSignatureUnit.defaultTransportPinMaxLength, this.pinPaddingCharacter, UI, verifyMsg);
 
                 if (!tpinVerification) {
                     UI.ShowMessage("The Transport-PIN you entered was not valid.");
@@ -160,7 +160,7 @@ namespace Model.SignatureUnit
                 success = false;
                 // The PUK is set only after the PIN has been set successfully.
                 while (!success) {
-                    if (this.SetPin(CardOs53QualifiedSignatureUnit.defaultPukIdBacktracking, "PUK", CardOs53QualifiedSignatureUnit.defaultPukMinLength, CardOs53QualifiedSignatureUnit.defaultPukMaxLength)) {
+                    if (this.SetPin(this.defaultPukIdBacktracking, "PUK", CardOs53QualifiedSignatureUnit.defaultPukMinLength, CardOs53QualifiedSignatureUnit.defaultPukMaxLength)) {
                         UI.ShowMessage("PUK successfully set.");
                         success = true;
                     }
@@ -195,7 +195,7 @@ namespace Model.SignatureUnit
                 // The result is true only when both checks return true. An exception before the
                 // first assignment also yields true, and one between the two keeps the PIN result.
                 protectionEnabled = !card.VerifyTransportProtection(CardOs53QualifiedSignatureUnit.defaultPinIdBacktracking, true);
-                protectionEnabled |= !card.VerifyTransportProtection(CardOs53QualifiedSignatureUnit.defaultPukIdBacktracking, true);
+                protectionEnabled |= !card.VerifyTransportProtection(CardOs53QualifiedSignatureUnit.default53PukIdBacktracking, true);
             }
             catch (Exception e) {
                 Logger.Instance.DebugFormat("Exception while checking for compatibility: {0}", e);
@@ -226,8 +226,10 @@ namespace Model.SignatureUnit
         /// <returns>True if the card is still transport protected.</returns>
         public bool IsTransportProtected()
         {
-            // Opens its own connection to the reader.
-            return IsTransportProtected((CardOS53Card)Card);
+            // Opens its own connection to the reader and closes it afterwards.
+            using (CardOS53Card card = (CardOS53Card)this.Card) {
+                return IsTransportProtected(card);
+            }
         }
 
         /// <summary>

@@ -26,14 +26,15 @@ namespace Model.SignatureUnit
         protected static IEnumerable<byte[]> defaultPrireroCaCertEfIds = new List<byte[]>() { new byte[] { 0x63, 0x01 }, new byte[] { 0x63, 0x02 }, new byte[] { 0x63, 0x03 }, new byte[] { 0x63, 0x04 } };
 
         /// <summary>
-        /// These key references and lengths are static and shared by every unit in this hierarchy.
+        /// The lengths are static and shared by every unit in this hierarchy; the transport PIN and
+        /// PUK references are each unit's own, set by its constructor.
         /// </summary>
-        protected static byte defaultTransportPinIdBacktracking = 0x8b;
+        protected byte defaultTransportPinIdBacktracking = 0x8b;
         protected static byte defaultPinIdBacktracking = 0x81;
         protected static int defaultPinMinLength = 6;
         protected static int defaultPinMaxLength = 12;
 
-        protected static byte defaultPukIdBacktracking = 0x8a;
+        protected byte defaultPukIdBacktracking = 0x8a;
         protected static int defaultPukMinLength = 8;
         protected static int defaultPukMaxLength = 12;
 
@@ -65,10 +66,8 @@ namespace Model.SignatureUnit
                   CardOs5xQualifiedSignatureUnit.defaultCardholderCertEfId, CardOs5xQualifiedSignatureUnit.defaultPinIdBacktracking,
                   CardOs5xQualifiedSignatureUnit.defaultPinMinLength, default5xPinMaxLength, CardOs5xQualifiedSignatureUnit.defaultPinPaddingCharacter)
         {
-            // These writes change static fields, so every unit of any CardOS 5.x subclass sees the
-            // values of the most recently constructed unit.
-            CardOs5xQualifiedSignatureUnit.defaultPukIdBacktracking = default5xPukIdBacktracking;
-            CardOs5xQualifiedSignatureUnit.defaultTransportPinIdBacktracking = default5xTransportPinIdBacktracking;
+            this.defaultPukIdBacktracking = default5xPukIdBacktracking;
+            this.defaultTransportPinIdBacktracking = default5xTransportPinIdBacktracking;
             CardOs5xQualifiedSignatureUnit.defaultPinMaxLength = default5xPinMaxLength;
             // This must follow the base constructor, which sets CertificateDf to the SigG DF. The
             // certificates live in a different DF.

@@ -31,6 +31,7 @@ namespace ElneRia.Tests
             RSASignatureDescription.Register(128);
             Assert.Equal("SHA256", RSASignatureDescription.shaName);
 
+            Assert.False(ECDsaSignatureDescription.Init(192));
             Assert.True(ECDsaSignatureDescription.Init(256));
             Assert.Equal("prime256v1", ECDsaSignatureDescription.curveName);
             Assert.False(ECDsaSignatureDescription.Init(384));
@@ -111,6 +112,7 @@ namespace ElneRia.Tests
             Assert.StartsWith("<html>", html);
             Assert.Contains("<tr><td>Name</td> <td>Erika</td></tr>", html);
             Assert.Contains("<tr><td>Status</td> <td>ok</td></tr>", html);
+            Assert.False(new Table().IsCompatibleWith((object)42));
         }
     }
 }

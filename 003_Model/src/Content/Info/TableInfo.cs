@@ -60,9 +60,7 @@ namespace Content.Info
 table, tr, td { font-size:0.9em; border:0px; border-style:none; padding-left:0.7em; padding-right:0.7em; }";
 
             StringBuilder stringBuilder = new StringBuilder();
-            // This opens head but never writes an opening body tag, although a closing one is
-            // appended.
-            stringBuilder.AppendFormat("<html><head><style>{0}</style></head>", style);
+            stringBuilder.AppendFormat("<html><head><style>{0}</style></head><body>", style);
             stringBuilder.AppendLine("<table>");
             // Rows follow the dictionary's enumeration order, which is not guaranteed to be
             // insertion order.
@@ -92,9 +90,8 @@ table, tr, td { font-size:0.9em; border:0px; border-style:none; padding-left:0.7
 
         public bool IsCompatibleWith(object informationObject)
         {
-            // Even the compatibility check casts, so an incompatible type throws instead of
-            // returning false.
-            return IsCompatibleWith((T)informationObject);
+            // An object of another type is not compatible; null is still asked of the subclass.
+            return (informationObject == null || informationObject is T) && IsCompatibleWith((T)informationObject);
         }
         #endregion
     }

@@ -17,15 +17,13 @@ namespace Model.SignatureDescription
         public static string xmlAlgorithmUri { get; private set; }
 
         /// <summary>
-        /// Accepts only 192, 239 or 256. For example, 256 gives SHA256, the curve prime256v1 and
-        /// the URI ending in ecdsa-sha256. Any other value clears every setting and returns false.
+        /// Accepts only 256, which gives SHA256, the curve prime256v1 and the URI ending in
+        /// ecdsa-sha256. Any other value clears every setting and returns false.
         /// </summary>
         public static bool Init(int shaLength)
         {
             switch (shaLength)
             {
-                case 192:
-                case 239:
                 case 256:
                     // Supported key sizes.
                     isKnown = true;

@@ -1,5 +1,6 @@
 using Quatenix;
 using ElneRia.Common;
+using Model.SignatureKeyDescriptionDescription;
 using Model.SignatureUnit;
 using System;
 using System.Security.Cryptography;
@@ -19,10 +20,10 @@ namespace Model.SignatureFormatter
         }
 
         /// <summary>
-        /// The unit's sign key is cast for the base constructor. Its hash name and padding become
-        /// the defaults for signing.
+        /// The public key of the unit's sign key goes to the base constructor. Its hash name and
+        /// padding become the defaults for signing.
         /// </summary>
-        public ECDsaCardSignatureFormatter(ISignatureUnit signatureUnit) : this((AsymmetricAlgorithm)signatureUnit.GetSignKey())
+        public ECDsaCardSignatureFormatter(ISignatureUnit signatureUnit) : this(((ECDsaSignatureKeyDescription)signatureUnit.GetSignKey()).ECDsaPublicKey)
         {
             this.signatureUnit = signatureUnit;
             hashName = signatureUnit.GetSignKey().HashAlgorithmName;

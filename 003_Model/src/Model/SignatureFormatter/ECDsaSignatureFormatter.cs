@@ -5,8 +5,7 @@ using Org.BouncyCastle.Crypto;
 namespace Model.SignatureFormatter
 {
     /// <summary>
-    /// Produces ECDsa signatures. Unlike the card formatters, CreateSignature here takes raw data
-    /// and hashes it itself.
+    /// Produces ECDsa signatures. As with the card formatters, CreateSignature takes the digest.
     /// </summary>
     public class ECDsaSignatureFormatter : AsymmetricSignatureFormatter
     {
@@ -26,9 +25,8 @@ namespace Model.SignatureFormatter
             if (hashAlgorithm == null) throw new CryptoException("missingHashAlgorithm");
             if (data == null) throw new ArgumentNullException("data missing");
 
-            // The hash comes from the configured algorithm. If data is the empty array, its
-            // empty-input digest is still signed.
-            return key.SignHash(hashAlgorithm.ComputeHash(data));
+            // data is the digest made with the configured algorithm.
+            return key.SignHash(data);
         }
 
         public override void SetHashAlgorithm(string name)

@@ -42,7 +42,10 @@ namespace ElneRia.PdfSignature
             }
             catch 
             {
-                // Any load error, including a missing file, surfaces as FileLoadException.
+                // Any load error, including a missing file, surfaces as FileLoadException; the
+                // output opened above is closed and removed.
+                outputStream.close();
+                new java.io.File(outFileName).delete();
                 throw new FileLoadException("Error loading the PDF file.", inFileName);
             }
             
@@ -61,12 +64,18 @@ namespace ElneRia.PdfSignature
             cal.setTime(new java.util.Date(java.lang.System.currentTimeMillis()));
             signature.setSignDate(cal);
 
-            // CardCmsSigner.sign is called during the save that follows, not here.
-            doc.addSignature(signature, new CardCmsSigner(signatureUnit), options);
+            try
+            {
+                // CardCmsSigner.sign is called during the save that follows, not here.
+                doc.addSignature(signature, new CardCmsSigner(signatureUnit), options);
 
-            doc.saveIncremental(outputStream); // this is neccessary to create a valid pdf file with multiple signatures
-            doc.close();
-            outputStream.close();
+                doc.saveIncremental(outputStream); // this is neccessary to create a valid pdf file with multiple signatures
+            }
+            finally
+            {
+                doc.close();
+                outputStream.close();
+            }
         }
 
         private java.io.OutputStream OpenOutputStream(string fileName)

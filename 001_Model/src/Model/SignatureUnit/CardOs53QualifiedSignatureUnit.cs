@@ -211,9 +211,9 @@ namespace Model.SignatureUnit
         #endregion
 
         /// <summary>
-        /// Returns true when either the PIN or the PUK still fails the transport protection check.
-        /// If any call throws, the flag stays false, so an unreadable card reports as not
-        /// protected.
+        /// Returns true while both the PIN and the PUK are still transport-protected
+        /// (VerifyTransportProtection is true for such a reference). If a call throws before the
+        /// first check, the flag stays false, so the card counts as protected.
         /// </summary>
         public static bool IsTransportProtected(CardOS53Card card)
         {

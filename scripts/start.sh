@@ -9,4 +9,4 @@ prepare
 start_card 0 5.0 --service-port 35970
 start_card 1 5.3 --service-port 35971
 wait_for_cards
-mono 001_Model/bin/Debug/net48/ElneRia.exe
+mono ElneRia/bin/Debug/net48/ElneRia.exe

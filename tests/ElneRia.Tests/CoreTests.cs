@@ -6,7 +6,7 @@ using Configuration;
 using Content.Info;
 using Model.SignatureDescription;
 using Model.SignatureFormatter;
-using Model.SignatureKeyDescriptionDescription;
+using Model.SignatureKeyDescription;
 using Org.BouncyCastle.Crypto.Operators;
 using Org.BouncyCastle.X509;
 using Xunit;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using ElneRia.Common;
-using Model.SignatureKeyDescriptionDescription;
+using Model.SignatureKeyDescription;
 using Model.SignatureUnit;
 using SmartCard.UserInterface.PinPad;
 

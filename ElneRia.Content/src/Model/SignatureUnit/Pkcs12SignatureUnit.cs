@@ -5,7 +5,7 @@ using System.Linq;
 using ElneRia.Common;
 using System.Security.Cryptography.X509Certificates;
 using Quatenix.Certificate;
-using Model.SignatureKeyDescriptionDescription;
+using Model.SignatureKeyDescription;
 using System.Security.Cryptography;
 
 namespace Model.SignatureUnit

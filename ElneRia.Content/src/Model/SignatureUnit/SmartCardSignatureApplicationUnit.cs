@@ -8,7 +8,7 @@ namespace Model.SignatureUnit
     using Quatenix;
     using Quatenix.Log;
     using ElneRia.Common;
-    using Model.SignatureKeyDescriptionDescription;
+    using Model.SignatureKeyDescription;
     using Mono.Security;
     using SmartCard;
     using SmartCard.Iso7816;

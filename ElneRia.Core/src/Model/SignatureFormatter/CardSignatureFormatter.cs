@@ -1,7 +1,7 @@
 using System;
 using System.Security;
 using System.Security.Cryptography;
-using Model.SignatureKeyDescriptionDescription;
+using Model.SignatureKeyDescription;
 using Model.SignatureUnit;
 using ElneRia.Common;
 

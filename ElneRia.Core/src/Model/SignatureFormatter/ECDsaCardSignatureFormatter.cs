@@ -1,6 +1,6 @@
 using Quatenix;
 using ElneRia.Common;
-using Model.SignatureKeyDescriptionDescription;
+using Model.SignatureKeyDescription;
 using Model.SignatureUnit;
 using System;
 using System.Security.Cryptography;

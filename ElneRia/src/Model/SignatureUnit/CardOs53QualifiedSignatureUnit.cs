@@ -12,7 +12,7 @@ using Mono.Security;
 using SmartCard.CardOS;
 using SmartCard.ReaderDevice;
 using Tlv = Quatenix.TlvParser;
-using Model.SignatureKeyDescriptionDescription;
+using Model.SignatureKeyDescription;
 
 namespace Model.SignatureUnit
 {

@@ -11,7 +11,7 @@ using System.Security.Cryptography.X509Certificates;
 using Quatenix.Log;
 using SmartCard.Apdus.Commands;
 using SmartCard.Transactions;
-using Model.SignatureKeyDescriptionDescription;
+using Model.SignatureKeyDescription;
 using ElneRia.Common;
 using Tlv = Quatenix.TlvParser;
 using Mono.Security;

@@ -13,7 +13,7 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
-namespace Model.SignatureKeyDescriptionDescription
+namespace Model.SignatureKeyDescription
 {
     /// <summary>
     /// Base class that describes a certificate's key. It reads the key algorithm and the hash from

@@ -2,7 +2,7 @@ using System.Security.Cryptography;
 using Model.SignatureFormatter;
 using Model.SignatureUnit;
 
-namespace Model.SignatureKeyDescriptionDescription
+namespace Model.SignatureKeyDescription
 {
     public interface ISignatureKeyDescription: IKeyDescription
     {

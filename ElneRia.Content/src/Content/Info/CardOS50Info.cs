@@ -24,10 +24,10 @@ namespace Content.Info
                 var card = cardreadermodel.Card;
                 if (card != null)
                 {
-                    var openecardCard = card as CardOS50Card;
-                    if (openecardCard != null)
+                    var signCard = card as CardOS50Card;
+                    if (signCard != null)
                     {
-                        return openecardCard;
+                        return signCard;
                     }
                     else
                     {

@@ -82,8 +82,8 @@ namespace Content.Operation
 				throw new ArgumentException("Signature missing");
 			}
 
-			ICardSignatureFormatter ssFormatter = signatureUnit.GetSignKey().NewSignatureFormatter(signatureUnit);
-			ValleVik.Security.Cryptography.Xml.CardSignedXml signedXml = new ValleVik.Security.Cryptography.Xml.CardSignedXml(document, ssFormatter);
+			ICardSignatureFormatter signatureFormatter = signatureUnit.GetSignKey().NewSignatureFormatter(signatureUnit);
+			ValleVik.Security.Cryptography.Xml.CardSignedXml signedXml = new ValleVik.Security.Cryptography.Xml.CardSignedXml(document, signatureFormatter);
 			Reference reference = new Reference();
 			reference.Uri = "";
 			reference.DigestMethod = null;

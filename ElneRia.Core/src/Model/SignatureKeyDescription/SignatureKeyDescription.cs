@@ -177,8 +177,8 @@ namespace Model.SignatureKeyDescription
 
         internal static new ISignatureKeyDescription GetSignatureKey(X509Certificate2 userCertificate, string keyAlgoName)
         {
-            var keyAdignatureAlgName = userCertificate.GetECDsaPublicKey().SignatureAlgorithm;
-            return ASignatureKeyDescription.GetSignatureKey(userCertificate, keyAdignatureAlgName);
+            var keySignatureAlgName = userCertificate.GetECDsaPublicKey().SignatureAlgorithm;
+            return ASignatureKeyDescription.GetSignatureKey(userCertificate, keySignatureAlgName);
         }
 
         public override ICardSignatureFormatter NewSignatureFormatter(ISignatureUnit signatureUnit)

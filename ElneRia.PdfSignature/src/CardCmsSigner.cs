@@ -156,8 +156,7 @@ namespace ElneRia.PdfSignature
             ContentInfo contentInfo = new ContentInfo(CmsObjectIdentifiers.SignedData, signedData);
             CmsSignedData cmsSignedData = new CmsSignedData(contentInfo);
 
-            byte[] encoded = cmsSignedData.GetEncoded();
-            return encoded;
+            return cmsSignedData.GetEncoded();
         }
 
         private IssuerAndSerialNumber GetIssuerAndSerialNumber(X509Certificate2 cert)

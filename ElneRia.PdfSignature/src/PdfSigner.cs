@@ -87,8 +87,7 @@ namespace ElneRia.PdfSignature
                 outFile.delete();
             outFile.createNewFile();
 
-            java.io.FileOutputStream outputStream = new java.io.FileOutputStream(outFile);
-            return outputStream;
+            return new java.io.FileOutputStream(outFile);
         }
 
     }

@@ -24,8 +24,7 @@ namespace Model.SignatureFormatter
             if (hash == null) throw new ArgumentNullException("hash missing");
             if (signature == null) throw new ArgumentNullException("signature missing");
 
-            bool val = key.VerifyHash(hash, signature);
-            return val;
+            return key.VerifyHash(hash, signature);
         }
 
         public override void SetHashAlgorithm(string name)

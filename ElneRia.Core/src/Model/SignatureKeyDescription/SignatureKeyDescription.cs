@@ -235,7 +235,7 @@ namespace Model.SignatureKeyDescription
         public RsaSignatureKeyDescription(X509Certificate2 userCertificate) : base(userCertificate)
         {
             KeyAlgoType = userCertificate.PublicKey.Key.SignatureAlgorithm;
-            KeySize = (int)userCertificate.PublicKey.Key.KeySize;
+            KeySize = userCertificate.PublicKey.Key.KeySize;
             // PKCS1 padding is the value later handed to the card when signing.
             CipherModePadding = ElneRia.Common.CipherModePadding.PKCS1;
 
